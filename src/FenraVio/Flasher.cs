@@ -383,6 +383,25 @@ namespace FenraVio
 		{
 		  proto.Send(Chk.ToString() + "\r");
 		}
+
+		private void SendUULine(Byte[] aData, UInt32 aDataOfs, UInt32 aSize)
+		{
+			Byte[] Line = new Byte[1 + 4 * ((aSize + 2) / 3)];
+			Line[0] = uuencode(aSize);
+			for (UInt32 i = 0; i < aSize; i += 3)
+			{
+				// A last group short of three bytes is padded with zeros: nothing past aSize is read.
+				UInt32 b0 = aData[aDataOfs + i];
+				UInt32 b1 = (i + 1 < aSize) ? aData[aDataOfs + i + 1] : 0u;
+				UInt32 b2 = (i + 2 < aSize) ? aData[aDataOfs + i + 2] : 0u;
+				UInt32 Pos = 1 + 4 * (i / 3);
+				Line[Pos] = uuencode(b0 >> 2);
+				Line[Pos + 1] = uuencode((b0 << 4) | (b1 >> 4));
+				Line[Pos + 2] = uuencode((b1 << 2) | (b2 >> 6));
+				Line[Pos + 3] = uuencode(b2);
+			}
+			proto.Send(array2str(Line) + "\r");
+		}
 		
 		private void UUDump(Byte[] aData, Int32 aDataOfs, Int32 aSize)
 		{
