@@ -296,12 +296,14 @@ namespace ZennoRix
     /// <returns>true fi read</returns> 
     public bool Read(out string data)
     {
-      //read chars until CR or LF
+      //read chars until CR
       data = "";
-      // CR and LF both end a line and are dropped. After CRLF the leftover LF makes the next call
-      // return an empty string. A timeout throws from ReadByte and loses the partial line.
-      for (char ch = ReadChar(); (ch != '\n') && (ch != '\r'); ch = ReadChar())
-        data += ch;
+      // CR ends a line and is dropped. An LF is dropped wherever it comes, so the LF of a CRLF
+      // line does not come back as an empty line. A timeout throws from ReadByte and loses the
+      // partial line.
+      for (char ch = ReadChar(); ch != '\r'; ch = ReadChar())
+        if (ch != '\n')
+          data += ch;
 
       return true;
     }    
