@@ -16,3 +16,6 @@ stubs/libFTD2XX.so: stubs/ftd2xx.c
 
 stubs/libptyshim.so: stubs/ptyshim.c
 	gcc -O2 -Wall -shared -fPIC -o $@ $< -ldl
+
+example: stubs
+	bash examples/Flash/run.sh
