@@ -111,8 +111,13 @@ public class FlasherTests
 
 			Assert.Equal("1.0", flasher.BLVersion("Demo"));
 			Assert.True(Write(flasher, Image));
-			flasher.Close();
 			Assert.Equal(Image, File.ReadAllBytes(device.FlashFile));
+
+			// 5003 bytes: the last 3 are written too, padded with zeros to a multiple of 8.
+			byte[] odd = Image.Concat(new byte[] { 1, 2, 3 }).ToArray();
+			Assert.True(Write(flasher, odd));
+			flasher.Close();
+			Assert.Equal(odd.Concat(new byte[5]), File.ReadAllBytes(device.FlashFile));
 		}
 	}
 
@@ -167,6 +172,7 @@ public class FlasherTests
 		ScriptedProto always = new ScriptedProto(ready.Concat(new[] { "RESEND", "RESEND", "RESEND", "OK" }).ToArray());
 		Assert.False(Write(Connect(always), image));
 		Assert.Equal(3, always.Sent.Count(line => line == "#0V%T\r"));
+		Assert.DoesNotContain("S\r", always.Sent); // a block that failed is not started
 	}
 
 	[Fact]

@@ -245,8 +245,10 @@ namespace FenraVio
 			}
 
 			// The blocks are written from a copy, so a later call to Write does not change the
-			// data being sent.
+			// data being sent. The copy is padded with zeros to a multiple of 8 bytes, so the last
+			// bytes of any image go out in the last block.
 			Byte[] KopyaData = (Byte[])mDataToWrite.Clone();
+			Array.Resize(ref KopyaData, (KopyaData.Length + 7) / 8 * 8);
 			Int32 BytesLeft = KopyaData.Length;
 			Int32 DataOfs = 0;
 			bool Err = false;
@@ -267,7 +269,8 @@ namespace FenraVio
 					DataOfs += SizeToWrite;
 				}
 				NotifyProgreesChanged(KopyaData.Length, 0);
-				proto.Send("S\r"); //Старт, причём не важно какой адрес.
+				if (!Err)
+					proto.Send("S\r"); //Старт, причём не важно какой адрес.
 			}
 			catch (Exception e)
 			{
