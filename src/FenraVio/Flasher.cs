@@ -96,8 +96,8 @@ namespace FenraVio
 			WrittingDelegate DoWritting = new WrittingDelegate(WriteRoutine);
 			AsyncCallback callback = new AsyncCallback(WriteCompleted);
 			// Runs WriteRoutine on a pool thread. WriteCompleted then raises OnComplete on that
-			// thread, not the caller's.
-			DoWritting.BeginInvoke(callback, null);
+			// thread, not the caller's, and ends the call through the delegate passed as its state.
+			DoWritting.BeginInvoke(callback, DoWritting);
 		}
 
 		#region Information
@@ -148,6 +148,18 @@ namespace FenraVio
 		
 		private void WriteCompleted(IAsyncResult result)
 		{
+			try
+			{
+				((WrittingDelegate)result.AsyncState).EndInvoke(result);
+			}
+			catch (Exception e)
+			{
+				if (_OnExcept != null)
+				{
+					_OnExcept("Сбой связи с устройством: " + e.Message);
+				}
+			}
+
 			if (_OnComplete != null)
 			{
 				_OnComplete(LastWriteSuccess);
