@@ -27,6 +27,9 @@ namespace ZennoRix
     /// <param name="aName">port name</param>
     public void SetPortName(string aName)
     {
+      // The port set before is closed and released first.
+      if (port != null)
+        port.Dispose();
       //using SerialPort components
       port = new SerialPort(aName);
       // ReadLine and WriteLine split on CR alone, so an LF sent after the CR stays in the buffer
@@ -80,10 +83,12 @@ namespace ZennoRix
     private void port_DataReceived(object sender, SerialDataReceivedEventArgs e)
     {
       // This runs on a SerialPort worker thread, not the caller's. BytesToRead is read again for
-      // the argument, so the count passed may be larger than the one checked.
-      if ((d != null) && (port.BytesToRead > 0))
+      // the argument, so the count passed may be larger than the one checked. The handlers are
+      // copied first, so one removed meanwhile does not leave a null to invoke.
+      NewData handlers = d;
+      if ((handlers != null) && (port.BytesToRead > 0))
         //invoke only for non zero
-        d.Invoke(port.BytesToRead);
+        handlers.Invoke(port.BytesToRead);
     }
 
     /// <summary>
