@@ -111,7 +111,7 @@ namespace ZennoRix
           //get description
           result = FT_ListDevices(i, pLocBuffer, FT_LIST_BY_INDEX | FT_OPEN_BY_DESCRIPTION);
           // A failed description read throws. A failed serial read ends the loop instead, leaving
-          // later entries null.
+          // that entry's serial empty and later entries null.
           if (result == 0) //FT_OK
           {
             //save device description - eventualy for debug
@@ -119,10 +119,13 @@ namespace ZennoRix
 
             //get serial number
             result = FT_ListDevices(i, pLocBuffer, FT_LIST_BY_INDEX | FT_OPEN_BY_SERIAL_NUMBER);
-            mFTDISerials[i] = new string((sbyte*) pLocBuffer);
+            mFTDISerials[i] = (result == 0) ? new string((sbyte*) pLocBuffer) : "";
           }
           else //error
+          {
+            Marshal.FreeHGlobal((IntPtr) pLocBuffer);
             throw new EFTDIException("Error enumerating devices");
+          }
 
           //create display name
           names[i] = CreateName(mFTDIDesc[i], mFTDISerials[i]);
@@ -208,7 +211,10 @@ namespace ZennoRix
         mFTDIData.mHandle = pHnd;
         //configure device - set timeouts
         if (FT_SetTimeouts(mFTDIData.mHandle, cReadTimeout, cWriteTimeout) != 0)
+        {
+          Marshal.FreeHGlobal((IntPtr) lpDevName);
           throw new EFTDIException("Error configuring device");
+        }
       }
 
       bool res = mFTDIData.mHandle != null;
