@@ -259,9 +259,9 @@ namespace FenraVio
 			// The blocks are written from a copy, so a later call to Write does not change the
 			// data being sent. The copy is padded with zeros to a multiple of 8 bytes, so the last
 			// bytes of any image go out in the last block.
-			Byte[] KopyaData = (Byte[])mDataToWrite.Clone();
-			Array.Resize(ref KopyaData, (KopyaData.Length + 7) / 8 * 8);
-			Int32 BytesLeft = KopyaData.Length;
+			Byte[] DataCopy = (Byte[])mDataToWrite.Clone();
+			Array.Resize(ref DataCopy, (DataCopy.Length + 7) / 8 * 8);
+			Int32 BytesLeft = DataCopy.Length;
 			Int32 DataOfs = 0;
 			bool Err = false;
 			try
@@ -272,15 +272,15 @@ namespace FenraVio
 						(BytesLeft > WriteBlockSize) ? WriteBlockSize : 8 * (BytesLeft / 8);
 					 
 
-					NotifyProgreesChanged(KopyaData.Length, BytesLeft);
+					NotifyProgreesChanged(DataCopy.Length, BytesLeft);
 
 
-					Err = !WriteBlock((UInt32)(ROMAddr + DataOfs), KopyaData, DataOfs, SizeToWrite);
+					Err = !WriteBlock((UInt32)(ROMAddr + DataOfs), DataCopy, DataOfs, SizeToWrite);
 
 					BytesLeft -= SizeToWrite;
 					DataOfs += SizeToWrite;
 				}
-				NotifyProgreesChanged(KopyaData.Length, 0);
+				NotifyProgreesChanged(DataCopy.Length, 0);
 				if (!Err)
 					proto.Send("S\r"); //Старт, причём не важно какой адрес.
 			}
@@ -297,7 +297,7 @@ namespace FenraVio
 				if (!InitialState)
 				  proto.Disconnect();
 				// Reports the full length as the end state even after a failure.
-				NotifyProgreesChanged(KopyaData.Length, KopyaData.Length);
+				NotifyProgreesChanged(DataCopy.Length, DataCopy.Length);
 				LastWriteSuccess = !Err;
 			}
 		}
@@ -453,7 +453,7 @@ namespace FenraVio
 		private string ClearCRLF(string aStr)
 		{
 			aStr = aStr.Replace("\r", "");
-			return aStr.Replace("\n", "");;
+			return aStr.Replace("\n", "");
 		}
 
 		private string ReadString()
