@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
 namespace ZennoRix
@@ -14,10 +15,10 @@ namespace ZennoRix
     public event NewData OnNewData
     {
       // Synchronized locks the instance, so a concurrent add and remove cannot drop a handler.
-      [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-      add { f += value; }
-      [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-      remove { f -= value; }
+      [MethodImpl(MethodImplOptions.Synchronized)]
+      add { mOnNewData += value; }
+      [MethodImpl(MethodImplOptions.Synchronized)]
+      remove { mOnNewData -= value; }
     }
 
     /// <summary>
@@ -539,6 +540,6 @@ namespace ZennoRix
     private string[] mFTDISerials; //array for storing device's serials
     private string mPortSerial; //selected port's serial number
 
-    private NewData f;
+    private NewData mOnNewData;
   };
 }

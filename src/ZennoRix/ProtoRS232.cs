@@ -2,6 +2,7 @@ using System;
 using System.Text;
 using System.IO;
 using System.IO.Ports;
+using System.Runtime.CompilerServices;
 
 namespace ZennoRix
 {
@@ -15,10 +16,10 @@ namespace ZennoRix
     /// </summary>
     public event NewData OnNewData
     {
-      [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-      add { d += value; }
-      [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-      remove { d -= value; }
+      [MethodImpl(MethodImplOptions.Synchronized)]
+      add { onNewData += value; }
+      [MethodImpl(MethodImplOptions.Synchronized)]
+      remove { onNewData -= value; }
     }
 
     /// <summary>
@@ -85,7 +86,7 @@ namespace ZennoRix
       // This runs on a SerialPort worker thread, not the caller's. BytesToRead is read again for
       // the argument, so the count passed may be larger than the one checked. The handlers are
       // copied first, so one removed meanwhile does not leave a null to invoke.
-      NewData handlers = d;
+      NewData handlers = onNewData;
       if ((handlers != null) && (port.BytesToRead > 0))
         //invoke only for non zero
         handlers.Invoke(port.BytesToRead);
@@ -208,6 +209,6 @@ namespace ZennoRix
     private static object semSend = new Object();
     private SerialPort port;
     private Stream portStream;
-    private NewData d;
+    private NewData onNewData;
   }
 }
