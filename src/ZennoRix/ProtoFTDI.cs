@@ -89,12 +89,11 @@ namespace ZennoRix
 
       //get number of devices attached
       uint dwCount;
-      uint* dwCount_p = &dwCount;
       // With FT_LIST_NUMBER_ONLY the first argument is a pointer that receives the device count.
-      result = FT_ListDevices(dwCount_p, null, FT_LIST_NUMBER_ONLY);
+      result = FT_ListDevices(&dwCount, null, FT_LIST_NUMBER_ONLY);
 
       //if device available
-      if (result == 0) //FT_OK
+      if (result == (uint) FT_RESULTS.FT_OK)
       {
         //allocate desc. array
         mFTDIDesc = new string[dwCount];
@@ -104,7 +103,7 @@ namespace ZennoRix
         names = new string[dwCount];        
 
         //foreach device
-        for (uint i = 0; (i < dwCount) && (result == 0); i++)
+        for (uint i = 0; (i < dwCount) && (result == (uint) FT_RESULTS.FT_OK); i++)
         {
           //alloc buffer
           char* pLocBuffer = (char*) Marshal.AllocHGlobal(128);
@@ -113,14 +112,14 @@ namespace ZennoRix
           result = FT_ListDevices(i, pLocBuffer, FT_LIST_BY_INDEX | FT_OPEN_BY_DESCRIPTION);
           // A failed description read throws. A failed serial read ends the loop instead, leaving
           // that entry's serial empty and later entries null.
-          if (result == 0) //FT_OK
+          if (result == (uint) FT_RESULTS.FT_OK)
           {
             //save device description - eventualy for debug
             mFTDIDesc[i] = new string((sbyte*) pLocBuffer);
 
             //get serial number
             result = FT_ListDevices(i, pLocBuffer, FT_LIST_BY_INDEX | FT_OPEN_BY_SERIAL_NUMBER);
-            mFTDISerials[i] = (result == 0) ? new string((sbyte*) pLocBuffer) : "";
+            mFTDISerials[i] = (result == (uint) FT_RESULTS.FT_OK) ? new string((sbyte*) pLocBuffer) : "";
           }
           else //error
           {
@@ -195,7 +194,7 @@ namespace ZennoRix
       // Each char keeps only its low byte. The 64-byte buffer holds at most 63 characters plus the
       // terminator.
       for (i = 0; i < mPortSerial.Length; i++)
-        lpDevName[i] = (byte) mPortSerial.ToCharArray()[i];
+        lpDevName[i] = (byte) mPortSerial[i];
 
       //add terminator
       lpDevName[mPortSerial.Length] = 0x00;
@@ -205,13 +204,13 @@ namespace ZennoRix
       uint result;
       // pHnd is written only when the open succeeds.
       result = FT_OpenEx(lpDevName, FT_LIST_BY_INDEX | FT_OPEN_BY_SERIAL_NUMBER, &pHnd);
-      if (result == 0)
+      if (result == (uint) FT_RESULTS.FT_OK)
       {
         // Every connect resets the timeouts to 500/50 ms, which replaces any earlier SetTimeOut
         // value.
         mFTDIData.mHandle = pHnd;
         //configure device - set timeouts
-        if (FT_SetTimeouts(mFTDIData.mHandle, cReadTimeout, cWriteTimeout) != 0)
+        if (FT_SetTimeouts(mFTDIData.mHandle, cReadTimeout, cWriteTimeout) != (uint) FT_RESULTS.FT_OK)
         {
           Marshal.FreeHGlobal((IntPtr) lpDevName);
           throw new EFTDIException("Error configuring device");
@@ -237,7 +236,7 @@ namespace ZennoRix
         return;
 
       //close device
-      if (FT_Close(mFTDIData.mHandle) == 0)
+      if (FT_Close(mFTDIData.mHandle) == (uint) FT_RESULTS.FT_OK)
         mFTDIData.mHandle = null;
       else //failed to close
         throw new EFTDIException("Error closing device");
@@ -254,7 +253,7 @@ namespace ZennoRix
         throw new EFTDIException("Configuring closed device");
 
       //set parameters
-      if (FT_SetTimeouts(mFTDIData.mHandle, (uint) aTimeOut, cWriteTimeout) != 0)
+      if (FT_SetTimeouts(mFTDIData.mHandle, (uint) aTimeOut, cWriteTimeout) != (uint) FT_RESULTS.FT_OK)
         throw new EFTDIException("Error configuring device");
     }
 
@@ -267,7 +266,7 @@ namespace ZennoRix
       uint dwRxBytes;
 
       //read status
-      if (FT_GetQueueStatus(mFTDIData.mHandle, &dwRxBytes) != 0)
+      if (FT_GetQueueStatus(mFTDIData.mHandle, &dwRxBytes) != (uint) FT_RESULTS.FT_OK)
         throw new EFTDIException("Status reading error");
 
       return dwRxBytes; 
@@ -291,7 +290,7 @@ namespace ZennoRix
       if (Connected)
       {
         // Only the receive queue is purged, and bytes waiting to be sent are kept.
-        if (FT_Purge(mFTDIData.mHandle, FT_PURGE_RX) != 0)
+        if (FT_Purge(mFTDIData.mHandle, FT_PURGE_RX) != (uint) FT_RESULTS.FT_OK)
           throw new EFTDIException("Internal communication error");
       }
     }    
@@ -329,7 +328,7 @@ namespace ZennoRix
         throw new EFTDIException("Reading from closed device");
 
       //get character
-      if (FT_Read(mFTDIData.mHandle, &bufch, 1, &dwBytesRead) != 0)
+      if (FT_Read(mFTDIData.mHandle, &bufch, 1, &dwBytesRead) != (uint) FT_RESULTS.FT_OK)
         throw new EFTDIException("Read error");
 
       //recveived at least 1 char
@@ -375,7 +374,7 @@ namespace ZennoRix
       Marshal.FreeHGlobal((IntPtr) bytes);
 
       // The buffer is already freed, so throwing here does not leak it.
-      if (writeResult != 0)
+      if (writeResult != (uint) FT_RESULTS.FT_OK)
         throw new EFTDIException("Error writting to the device");
 
       //test if all bytes are writen
@@ -389,8 +388,8 @@ namespace ZennoRix
     private enum FT_RESULTS
     {
       /// <summary>
-      /// Order matters because members number from 0 upward, and FT_OK = 0 is the value the == 0
-      /// and != 0 checks test.
+      /// Order matters because members number from 0 upward, so FT_OK is 0, the value that the FT
+      /// functions return on success.
       /// </summary>
       FT_OK,
       FT_INVALID_HANDLE,
