@@ -204,6 +204,10 @@ namespace ZennoRix
       uint result;
       // pHnd is written only when the open succeeds.
       result = FT_OpenEx(lpDevName, FT_LIST_BY_INDEX | FT_OPEN_BY_SERIAL_NUMBER, &pHnd);
+
+      //free name buffer
+      Marshal.FreeHGlobal((IntPtr) lpDevName);
+
       if (result == (uint) FT_RESULTS.FT_OK)
       {
         // Every connect resets the timeouts to 500/50 ms, which replaces any earlier SetTimeOut
@@ -211,19 +215,11 @@ namespace ZennoRix
         mFTDIData.mHandle = pHnd;
         //configure device - set timeouts
         if (FT_SetTimeouts(mFTDIData.mHandle, cReadTimeout, cWriteTimeout) != (uint) FT_RESULTS.FT_OK)
-        {
-          Marshal.FreeHGlobal((IntPtr) lpDevName);
           throw new EFTDIException("Error configuring device");
-        }
       }
 
-      bool res = mFTDIData.mHandle != null;
-
-      //free name buffer
-      Marshal.FreeHGlobal((IntPtr) lpDevName);
-
       //return result
-      return res;
+      return mFTDIData.mHandle != null;
     }
 
     /// <summary>
